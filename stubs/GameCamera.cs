@@ -11,11 +11,11 @@ public class GameCamera : MonoBehaviour
     private float m_shakeIntensity;
     private bool m_cameraShakeEnabled = true;
 
+    /// <summary>
+    /// The game's own set-up is not rebuilt; a new camera starts with no shake.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake()
-    {
-        m_shakeIntensity = 0f;
-    }
+    public void Awake() { }
 
     /// <summary>
     /// The stronger shake wins; the distance is floored at 1.
