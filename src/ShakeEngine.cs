@@ -40,7 +40,7 @@ namespace WiresShakeItUp
             float current = Mathf.Max(0f, CurrentIntensity(camera));
             if (current <= 0f) return 0f;
 
-            // Cubic curve for mild shakes; above 1 the growth is softened and capped.
+            // Cubic curve for mild shakes; above 1 the growth is softened. Both are capped.
             float shaped;
             if (current <= 1f)
             {
@@ -50,8 +50,8 @@ namespace WiresShakeItUp
             {
                 float soft = ModConfig.LongShakeSoftening.Value;
                 shaped = 1f + (current - 1f) * (1f - soft);
-                shaped = Mathf.Min(shaped, ModConfig.MaxRumbleDegrees.Value);
             }
+            shaped = Mathf.Min(shaped, ModConfig.MaxRumbleDegrees.Value);
 
             // A result of 0 silences vanilla rumble entirely, for example when Overall Strength is
             // 0.
