@@ -23,10 +23,10 @@ namespace WiresShakeItUp
         private static bool _hasLastSource;
 
         internal static float CurrentIntensity(GameCamera camera)
-            => camera == null ? 0f : ShakeIntensity.Invoke(camera);
+            => camera == null ? 0f : ShakeIntensity(camera);
 
         internal static bool IsCameraShakeEnabled(GameCamera camera)
-            => camera != null && CameraShakeEnabled.Invoke(camera);
+            => camera != null && CameraShakeEnabled(camera);
 
         /// <summary>
         /// With intensity 0.5 the cubic gives 0.125; with intensity 3 and softening 0.8 it gives 1
