@@ -156,7 +156,7 @@ namespace WiresShakeItUp
             ModConfig.Bind(Config);
             _harmony = new Harmony(Guid);
             _harmony.PatchAll();
-            Logger.LogInfo("Wire's Shake It Up 0.1.0 loaded.");
+            Logger.LogInfo($"{Name} {Version} loaded.");
         }
 
         /// <summary>
