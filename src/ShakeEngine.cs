@@ -65,8 +65,8 @@ namespace WiresShakeItUp
             float distance = Vector3.Distance(point, camera.transform.position);
             if (distance > range) return;
 
-            // The distance is floored at 1 so a source at the camera does not give the same
-            // falloff as one a metre away. If range is 1 or less, atDistance is zero or negative
+            // The distance is floored at 1, so a source at the camera gives the same falloff as
+            // one a metre away. If range is 1 or less, atDistance is zero or negative
             // and the threshold usually rejects it.
             distance = Mathf.Max(1f, distance);
             float atDistance = strength * (1f - distance / range);
